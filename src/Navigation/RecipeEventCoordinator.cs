@@ -6,8 +6,8 @@ namespace Plugin.Platform.Recipe.Navigation;
 /// <summary>
 /// 配方管理与编辑之间的事件协调器。
 /// </summary>
-[Singleton]
-public sealed class RecipeEventCoordinator
+[Singleton<IRecipeEventCoordinator>]
+public sealed class RecipeEventCoordinator : IRecipeEventCoordinator
 {
     /// <summary>请求打开配方编辑器时触发，参数为目标配方 Id。</summary>
     public event Action<Guid>? OpenRecipeEditorRequested;

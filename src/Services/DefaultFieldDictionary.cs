@@ -95,7 +95,7 @@ namespace Plugin.Platform.Recipe.Services
             // 根据 FieldType 自动推断默认值（杜绝空白）
             string autoDefault = fieldType switch
             {
-                FieldType.Scalar  => "0",
+                FieldType.Number  => "0",
                 FieldType.Boolean => "false",
                 _                 => string.Empty
             };
@@ -116,10 +116,10 @@ namespace Plugin.Platform.Recipe.Services
             };
             // Scalar fields get two decimals and a 0.1 increment, while other field types leave
             // both null.
-            def.Precision        = fieldType == FieldType.Scalar ? 2 : null;
+            def.Precision        = fieldType == FieldType.Number ? 2 : null;
             def.MinValue         = minValue;
             def.MaxValue         = maxValue;
-            def.Step             = fieldType == FieldType.Scalar ? 0.1 : null;
+            def.Step             = fieldType == FieldType.Number ? 0.1 : null;
             def.SetpointVariable = recipePath;
             // No process value variable is linked by default, so a fallback field has a setpoint
             // and no readback.

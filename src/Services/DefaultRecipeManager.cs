@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Plugin.Platform.Recipe.Rsps;
 using SDM.Core.Abstractions;
 using SDM.Equipment.Parts;
 using SDM.Flow.ProcessRecipe;
@@ -385,13 +384,8 @@ public sealed partial class DefaultRecipeManager
         if (version1 == null || version2 == null)
             return empty;
 
-        // The comparison is made under entity1.RecipeId using the version numbers of both recipes.
-        // Version2 is looked up by its number within recipe 1, not within recipe 2.
-        var diff = await _recipeWorkbenchService.CompareVersionsAsync(entity1.RecipeId, version1.VersionNo, version2.VersionNo, ct);
-        if (diff == null)
-            return empty;
-
-        return diff.FieldDiffs;
+        // Recipe 1's current version is the base and recipe 2's current version the target.
+        return _recipeWorkbenchService.CompareVersions(version1, version2).FieldDiffs;
     }
 
     /// <summary>

@@ -11,7 +11,8 @@ namespace Plugin.Platform.Recipe.Services;
 /// same view-model instance.
 /// </summary>
 [Singleton<IRecipeEditorShellFactory>]
-public sealed class RecipeEditorShellFactory : IRecipeEditorShellFactory
+[Singleton<IRecipeEditorViewProvider>]
+public sealed class RecipeEditorShellFactory : IRecipeEditorShellFactory, IRecipeEditorViewProvider
 {
     private readonly RecipeEditorViewModel _editorViewModel;
 

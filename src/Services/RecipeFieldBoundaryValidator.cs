@@ -158,7 +158,7 @@ public sealed class RecipeFieldBoundaryValidator
     {
         // Only fields defined in the dictionary as Number are bounds-checked; unknown and
         // non-numeric fields pass.
-        if (!dictionary.TryGetValue(key, out var definition) || definition.Type != ConfigValueType.Number)
+        if (!dictionary.TryGetValue(key, out var definition) || definition.Type != FieldType.Number)
         {
             return;
         }
@@ -225,7 +225,7 @@ public sealed class RecipeFieldBoundaryValidator
                 // machine settings.
                 return double.TryParse(token.Value<string>(), out value);
             case JTokenType.Boolean:
-                // Enable-like 0/1 fields are still ConfigValueType.Number, so keep scalar parity.
+                // Enable-like 0/1 fields are still FieldType.Number, so keep scalar parity.
                 value = token.Value<bool>() ? 1 : 0;
                 return true;
             default:

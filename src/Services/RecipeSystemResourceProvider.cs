@@ -1,11 +1,11 @@
 using Prism.Events;
 using Plugin.Platform.Recipe.Navigation;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Recipe.Abstractions;
-using BRAVANIA.Recipe.Events;
-using BRAVANIA.Recipe.Models;
-using BRAVANIA.Resources.Abstractions;
-using BRAVANIA.Resources.Models;
+using SDM.Plugin.SDK.Registration;
+using SDM.Recipe.Abstractions;
+using SDM.Recipe.Events;
+using SDM.Recipe.Models;
+using SDM.Resources.Abstractions;
+using SDM.Resources.Models;
 
 namespace Plugin.Platform.Recipe.Services;
 
@@ -64,7 +64,7 @@ public sealed class RecipeSystemResourceProvider : ISystemResourceProvider, IDis
         // is left out of the tree.
         var recipes = await _workbench.ListRecipesAsync(
             null,
-            page: 1,
+            pageIndex: 1,
             pageSize: MaxRecipeCount,
             cancellationToken).ConfigureAwait(false);
 

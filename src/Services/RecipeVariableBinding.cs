@@ -49,9 +49,9 @@ public sealed class RecipeVariableBinding : IRecipeVariableBinding
         {
             cancellationToken.ThrowIfCancellationRequested();
             var def = pair.Value;
-            // Only Process-keyed fields become variables; CollectEnabledValues applies the same
+            // Only Step-keyed fields become variables; CollectEnabledValues applies the same
             // filter, so applied paths match registered ones.
-            if (def.StepKeyType != KeyType.Process) continue;
+            if (def.StepKeyType != KeyType.Step) continue;
             var path = ResolveVariablePath(def, pair.Key);
             _variableEditor.Register(new VariableDef
             {
@@ -151,7 +151,7 @@ public sealed class RecipeVariableBinding : IRecipeVariableBinding
     }
 
     private static bool IsProcessKey(Dictionary<RecipeFieldKey, RspCfgDef> dict, RecipeFieldKey key)
-        => dict.TryGetValue(key, out var def) && def.StepKeyType == KeyType.Process;
+        => dict.TryGetValue(key, out var def) && def.StepKeyType == KeyType.Step;
 
     private static JObject SafeParseObject(string json)
     {
@@ -192,8 +192,8 @@ public sealed class RecipeVariableBinding : IRecipeVariableBinding
         if (definition is not null)
             return definition.Type switch
             {
-                FieldType.Bool => VarType.Bool,
-                FieldType.Double => VarType.Double,
+                FieldType.Boolean => VarType.Bool,
+                FieldType.Number => VarType.Double,
                 _ => VarType.String
             };
         return value switch

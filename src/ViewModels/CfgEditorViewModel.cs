@@ -6,19 +6,18 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Platform.Recipe.Navigation;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Core.Resources;
-using BRAVANIA.Core.Security;
-using BRAVANIA.Plugin.SDK.Registration;
-using BRAVANIA.Process.Models;
-using BRAVANIA.Recipe.Abstractions;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.UI.Foundation.Dialogs;
-using BRAVANIA.UI.Foundation.Mvvm;
-using BRAVANIA.Variable.Abstractions;
-using BRAVANIA.Variable.Models;
+using SDM.Core.Abstractions;
+using SDM.Core.Resources;
+using SDM.Core.Security;
+using SDM.Plugin.SDK.Registration;
+using SDM.Process.Models;
+using SDM.Recipe.Abstractions;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Dialogs;
+using SDM.UI.Foundation.Mvvm;
+using SDM.Variable.Abstractions;
+using SDM.Variable.Models;
 using System.Windows;
-using Prism.Container;
 
 namespace Plugin.Platform.Recipe.ViewModels;
 
@@ -314,8 +313,8 @@ public sealed partial class CfgEditorViewModel : SecuredObservableObject
             ProcessValueVariable = new VariablePath("Recipe/" + key.Value),
             DisplayName = key.Value,
             DisplayNameEN = key.Value,
-            StepKeyType = KeyType.Double,
-            Type = FieldType.Double,
+            StepKeyType = KeyType.Step,
+            Type = FieldType.Number,
             IsEnabled = false,
         };
 
@@ -333,8 +332,8 @@ public sealed partial class CfgEditorViewModel : SecuredObservableObject
             Key = RecipeFieldKeys.Step,
             DisplayName = GetText("Recipe.Config.NewParameterDisplayName", "新参数"),
             DisplayNameEN = GetText("Recipe.Config.NewParameterDisplayNameEN", "NewParam"),
-            StepKeyType = KeyType.Double,
-            Type = FieldType.Double,
+            StepKeyType = KeyType.Step,
+            Type = FieldType.Number,
             IsEnabled = true,
         };
 

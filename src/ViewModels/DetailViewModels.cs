@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using Plugin.Platform.Recipe.Extensions;
 using SDM.Equipment.Recipes;
 using SDM.Process.Models;
 using SDM.UI.Foundation.Abstractions;
@@ -16,7 +15,7 @@ public sealed class ResourceRow:ObservableObject
     public string Name { get; set; } = string.Empty;
     public string Unit { get; set; } = string.Empty;
     public SDM.Process.Models.FieldType FieldType { get; set; } = SDM.Process.Models.FieldType.String;
-    public SDM.Process.Models.KeyType StepKeyType { get; set; } = SDM.Process.Models.KeyType.Writable;
+    public SDM.Process.Models.KeyType StepKeyType { get; set; } = SDM.Process.Models.KeyType.Step;
     public string DefaultValue { get; set; } = string.Empty;
     public List<string> EnumValues { get; set; } = new();
     public ObservableCollection<ProcessStepCell> Steps { get; } = new();

@@ -13,9 +13,7 @@ using SDM.Equipment.Parts;
 using SDM.Equipment.Recipes;
 using SDM.Plugin.SDK.Recipe;
 using SDM.Plugin.SDK.Registration;
-using SDM.Process.Contracts;
 using SDM.Process.Models;
-using SDM.Process.Services;
 using SDM.Recipe.Abstractions;
 using SDM.Recipe.Models;
 using SDM.UI.Foundation.Mvvm;
@@ -330,6 +328,9 @@ namespace Plugin.Platform.Recipe.ViewModels;
             RenumberSteps();
         }
 
+        public System.Windows.Input.ICommand SaveDraftCommand => _saveDraftCommand ??= new AsyncPermissionCommand(_securityService, _audit, "Recipe.Edit", _ => SaveDraftAsync());
+        private AsyncPermissionCommand? _saveDraftCommand;
+
         [PermissionCommand("Recipe.Edit")]
         private async Task SaveDraftAsync()
         {
@@ -357,7 +358,7 @@ namespace Plugin.Platform.Recipe.ViewModels;
                 var released = await RecipeVersionCommit.CommitAsync(
                     _workbench,
                     CurrentRecipe.RecipeId,
-                    commitMessage: "保存版本",
+                    changeNote: "保存版本",
                     dataJson: dataJson,
                     setup: setup,
                     profileRef: CurrentVersion.ProfileRef,
@@ -415,6 +416,32 @@ namespace Plugin.Platform.Recipe.ViewModels;
             foreach (var difference in CurrentDiff?.FieldDiffs ?? new List<FieldDiff>())
             {
                 CompareFieldDiffs.Add(difference);
+            }
+        }
+
+        private async Task OnSelectedVersionChangedAsync()
+        {
+            if (SelectedVersion is null || CurrentRecipe is null)
+                return;
+            try
+            {
+                // Version 0 exists only in memory, so it is used as is; saved versions are fetched
+                // again for their full data, falling back to the list item if the fetch gives null.
+                var version = SelectedVersion.VersionNo == 0
+                    ? SelectedVersion
+                    : await _workbench.GetRecipeVersionAsync(CurrentRecipe.RecipeId, SelectedVersion.VersionNo)
+                      ?? SelectedVersion;
+                CurrentVersion = version;
+                LoadDocument(CurrentVersion.DataJson);
+                CurrentDiff = null;
+                CompareFieldDiffs.Clear();
+            }
+            catch (Exception ex)
+            {
+                if (_dialogService != null)
+                {
+                    await _dialogService.ShowErrorAsync($"切换版本失败：{ex.Message}", "产品配方");
+                }
             }
         }
 

@@ -89,8 +89,8 @@ namespace Plugin.Platform.Recipe.ViewModels
                     Role = config?.Role ?? RecipeFieldRole.Param,
                     Name = config?.DisplayName ?? key.ToString(),
                     Unit = config?.Unit ?? string.Empty,
-                    FieldType = config?.Type ?? FieldType.Txt,
-                    StepKeyType = config?.StepKeyType ?? KeyType.Param,
+                    FieldType = config?.Type ?? FieldType.String,
+                    StepKeyType = config?.StepKeyType ?? KeyType.Step,
                     IsEnabled = config?.IsEnabled ?? true,
                     IsReadOnly = config?.IsReadOnly ?? false,
                     MinValue = config?.MinValue,
@@ -111,10 +111,9 @@ namespace Plugin.Platform.Recipe.ViewModels
                         // default.
                         if (step?.TryGetValue(key.Value, StringComparison.Ordinal, out JToken? token) == true)
                         {
-                            // Formatting.None keeps string tokens in their JSON quotes, e.g. a
-                            // stored "abc" shows as "\"abc\"" while the number 1.5 shows as "1.5";
-                            // only the machine path trims quotes.
-                            cellValue = token?.ToString(Formatting.None) ?? string.Empty;
+                            // A string token loads as its text, e.g. a stored "abc" shows as abc,
+                            // while the number 1.5 shows as "1.5".
+                            cellValue = token?.Type == JTokenType.String ? (string?)token ?? string.Empty : token?.ToString(Formatting.None) ?? string.Empty;
                         }
                     }
 
@@ -161,7 +160,7 @@ namespace Plugin.Platform.Recipe.ViewModels
                     Name = ResolveMachineRowName(definition, binding),
                     Unit = binding.Item.Unit,
                     FieldType = ToFieldType(binding.Item.ValueType),
-                    StepKeyType = KeyType.Param,
+                    StepKeyType = KeyType.Step,
                     IsEnabled = true,
                     IsReadOnly = binding.Item.ReadOnly,
                     MinValue = binding.Item.Min,
@@ -456,7 +455,7 @@ namespace Plugin.Platform.Recipe.ViewModels
         private static FieldType ToFieldType(Type valueType)
         {
             Type target = Nullable.GetUnderlyingType(valueType) ?? valueType;
-            if (target == typeof(bool)) return FieldType.Bool;
+            if (target == typeof(bool)) return FieldType.Boolean;
             if (target.IsEnum) return FieldType.Enum;
             if (target == typeof(byte)
                 || target == typeof(sbyte)
@@ -470,10 +469,10 @@ namespace Plugin.Platform.Recipe.ViewModels
                 || target == typeof(double)
                 || target == typeof(decimal))
             {
-                return FieldType.Num;
+                return FieldType.Number;
             }
 
-            return FieldType.Txt;
+            return FieldType.String;
         }
 
         /// <summary>
@@ -702,7 +701,7 @@ namespace Plugin.Platform.Recipe.ViewModels
                 // for a stable order among ties.
                 var keys = fieldDictionary
                     .Where(p => p.Value != null)
-                    .Where(p => p.Value.StepKeyType == KeyType.Param)
+                    .Where(p => p.Value.StepKeyType == KeyType.Step)
                     .Where(p => p.Value.IsEnabled)
                     .OrderBy(p => p.Value.GridOrder)
                     .ThenBy(p => p.Key)
@@ -722,8 +721,8 @@ namespace Plugin.Platform.Recipe.ViewModels
         {
             return row.FieldType switch
             {
-                FieldType.Bool => ParseBoolean(value),
-                FieldType.Num => ParseNumber(value),
+                FieldType.Boolean => ParseBoolean(value),
+                FieldType.Number => ParseNumber(value),
                 FieldType.Enum => value,
                 _ => value
             };

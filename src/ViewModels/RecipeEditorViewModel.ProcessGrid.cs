@@ -87,7 +87,7 @@ public sealed partial class RecipeEditorViewModel
         {
             case FieldType.Boolean:
                 return ConvertBoolean(valueText);
-            case FieldType.Numeric:
+            case FieldType.Number:
                 return ConvertNumeric(valueText);
             default:
                 return valueText;

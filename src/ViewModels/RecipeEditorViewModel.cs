@@ -558,9 +558,9 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
                             continue;
                         }
 
-                        // Values keep their raw JSON text, e.g. a numeric 12.5 becomes "12.5" and
-                        // a string keeps its quotes; BuildDataJson turns them back by field type.
-                        _values[fieldKey] = prop.Value?.ToString(Formatting.None) ?? string.Empty;
+                        // Values keep their JSON text, e.g. a numeric 12.5 becomes "12.5", and a
+                        // string loads as its text; BuildDataJson turns them back by field type.
+                        _values[fieldKey] = prop.Value.Type == JTokenType.String ? (string?)prop.Value ?? string.Empty : prop.Value.ToString(Formatting.None);
                     }
                 }
             }
@@ -599,7 +599,7 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
 
     private bool PassesOperationPolicy(OperationCommand command)
     {
-        var decision = _operationPolicyService.CanExecute(command, CommandSource.Ui);
+        var decision = _operationPolicyService.CanExecute(command, CommandSource.Hmi);
         if (decision.Allowed)
         {
             return true;
@@ -611,6 +611,9 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
         return false;
     }
 
+    public ICommand SaveDraftCommand => _saveDraftCommand ??= new AsyncPermissionCommand(_securityService, _audit, "Recipe.Edit", _ => SaveDraftAsync());
+    private AsyncPermissionCommand? _saveDraftCommand;
+
     [PermissionCommand("Recipe.Edit")]
     private async Task SaveDraftAsync()
     {
@@ -619,7 +622,7 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
             return;
         }
 
-        if (!PassesOperationPolicy(OperationCommand.SaveRecipe))
+        if (!PassesOperationPolicy(OperationCommand.RecipeWrite))
         {
             return;
         }

@@ -44,6 +44,9 @@ public sealed partial class RecipeListViewModel : SecuredObservableObject
 
     public ObservableCollection<RecipeModelEntity> Recipes { get; } = new();
 
+    public System.Windows.Input.ICommand DeleteCommand => _deleteCommand ??= new AsyncPermissionCommand(_securityService, _audit, "Recipe.Delete", parameter => DeleteAsync((parameter as RecipeModelEntity)!));
+    private AsyncPermissionCommand? _deleteCommand;
+
     [PermissionCommand("Recipe.Delete", RequireJustification = true)]
     private async Task DeleteAsync(RecipeModelEntity recipe)
     {

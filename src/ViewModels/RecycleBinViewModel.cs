@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using CommunityToolkit.Mvvm.Input;
-using Prism.Commands;
 using Prism.Events;
 using Prism.Dialogs;
 using SDM.Core.Abstractions;
@@ -75,6 +74,12 @@ public sealed partial class RecycleBinViewModel : SecuredObservableObject
     /// Restoring is gated by the create permission, because it brings a recipe back into the active
     /// list.
     /// </summary>
+    public System.Windows.Input.ICommand RestoreCommand => _restoreCommand ??= new AsyncPermissionCommand(_securityService, _audit, "Recipe.Create", parameter => RestoreAsync((parameter as RecycleBinItem)!));
+    private AsyncPermissionCommand? _restoreCommand;
+
+    public System.Windows.Input.ICommand HardDeleteCommand => _hardDeleteCommand ??= new AsyncPermissionCommand(_securityService, _audit, "Recipe.Delete", parameter => HardDeleteAsync((parameter as RecycleBinItem)!));
+    private AsyncPermissionCommand? _hardDeleteCommand;
+
     [PermissionCommand("Recipe.Create")]
     private async Task RestoreAsync(RecycleBinItem item)
     {

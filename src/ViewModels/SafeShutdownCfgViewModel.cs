@@ -66,7 +66,7 @@ public sealed partial class SafeShutdownCfgViewModel : CfgEditorViewModelBase
             catch (Exception ex)
             {
                 __auditException = ex;
-                __auditEntry.Result = SDM.Core.Abstractions.AuditResult.Failed;
+                __auditEntry.Result = SDM.Core.Abstractions.AuditResult.Failure;
                 __auditEntry.Detail = __auditException.Message;
                 // The audit entry is marked failed with the exception message, then the exception
                 // is rethrown so callers still see the failure.
@@ -254,6 +254,31 @@ public sealed partial class SafeShutdownCfgViewModel : CfgEditorViewModelBase
                 ? endpoint
                 : MissingTarget(source.HardwarePath);
         target.SetHardwareTarget(source.HardwarePath, displayName);
+    }
+
+    private void SelectVariableTarget(SafeShutdownItemViewModel item)
+    {
+        // Without a variable picker or variable service the picker does nothing and the current
+        // target stays.
+        if (_variableSelectionService is null || _variableService is null) return;
+        var current = item.VariableId == Guid.Empty ? null : _variableService.GetById(item.VariableId);
+        var result = _variableSelectionService.Select(new VariableSelectionRequest
+        {
+            Title = Loc.T("Recipe.SafeShutdown.SelectVariableTarget", "选择安全变量"),
+            IncludeGlobalVariables = true,
+            AllowEmpty = true,
+            CurrentPaths = current is null ? Array.Empty<string>() : new[] { current.Value.Path }
+        });
+        // A null result means the dialog was cancelled; no selected item clears the target.
+        if (result is null) return;
+        if (result.SelectedItem is null)
+        {
+            item.ClearTarget();
+            return;
+        }
+        var snapshot = _variableService.Get(result.SelectedItem.Path)
+            ?? throw new InvalidOperationException(item.Name + ": 变量目标不存在。");
+        item.SetVariableTarget(snapshot.Id, snapshot.Path);
     }
 
     private void SelectHardwareTarget(SafeShutdownItemViewModel item)

@@ -49,9 +49,9 @@ public sealed class SafeShutdownItemViewModel: ObservableObject
     /// </summary>
     public string ActionTypeDisplay => ActionType switch
     {
-        ShutdownActionType.WriteDo => Loc.T("Recipe.SafeShutdown.TypeDO", "DO (数字输出)"),
-        ShutdownActionType.WriteDa => Loc.T("Recipe.SafeShutdown.TypeDA", "DA (模拟输出)"),
-        ShutdownActionType.WriteVariable => Loc.T("Recipe.SafeShutdown.TypeVariable", "变量"),
+        ShutdownActionType.DO => Loc.T("Recipe.SafeShutdown.TypeDO", "DO (数字输出)"),
+        ShutdownActionType.DA => Loc.T("Recipe.SafeShutdown.TypeDA", "DA (模拟输出)"),
+        ShutdownActionType.Variable => Loc.T("Recipe.SafeShutdown.TypeVariable", "变量"),
         _ => ActionType.ToString(),
     };
     /// <summary>
