@@ -1,4 +1,3 @@
-using Newtonsoft.Json.Linq;
 using Plugin.Platform.Recipe.Services;
 using SDM.Core.Abstractions;
 using SDM.Flow.ProcessRecipe.Abstractions;
