@@ -189,7 +189,6 @@ namespace SDM.Core.Events
 {
     public enum ToastLevel
     {
-        Info,
         Success,
         Warning,
         Error,

@@ -64,7 +64,6 @@ namespace Prism.Dialogs
     {
         None,
         OK,
-        Cancel,
     }
 
     public interface IDialogResult

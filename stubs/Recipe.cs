@@ -181,7 +181,6 @@ namespace SDM.Plugin.SDK.Recipe
     [Flags]
     public enum RecipeProfileCapabilities
     {
-        None = 0,
         Motion = 1,
         VisionConfiguration = 2,
         WorkTrajectory = 4,

@@ -134,7 +134,7 @@ namespace SDM.UI.Foundation.Mvvm
             _canExecute = canExecute;
         }
 
-        public event EventHandler? CanExecuteChanged;
+        public event EventHandler? CanExecuteChanged { add { } remove { } }
 
         public bool CanExecute(object? parameter)
             => (_security is null || _security.HasPermission(_permission)) && (_canExecute?.Invoke() ?? true);
@@ -172,8 +172,6 @@ namespace SDM.UI.Foundation.Mvvm
                 try { _audit.Log(entry); } catch { }
             }
         }
-
-        public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public static class AsyncUi
