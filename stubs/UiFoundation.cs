@@ -145,12 +145,6 @@ namespace SDM.UI.Foundation.Mvvm
         {
             if (!CanExecute(parameter))
                 return;
-            if (_audit is null)
-            {
-                await _execute(parameter);
-                return;
-            }
-
             var entry = new SecurityAuditEntry
             {
                 Action = _permission,
@@ -169,7 +163,7 @@ namespace SDM.UI.Foundation.Mvvm
             }
             finally
             {
-                try { _audit.Log(entry); } catch { }
+                try { _audit?.Log(entry); } catch { }
             }
         }
     }
