@@ -104,6 +104,33 @@ public sealed class RecipeStoreTests
     }
 
     [Fact]
+    public async Task Manager_import_of_a_file_that_is_not_json_gives_false_and_adds_nothing()
+    {
+        using var host = new TestHost();
+        var file = Path.Combine(host.Folder, "bad.json");
+        Directory.CreateDirectory(host.Folder);
+        File.WriteAllText(file, """{"recipe": {"Name": "A""");
+
+        Assert.False(await host.Get<DefaultRecipeManager>().ImportAsync(file));
+        Assert.Empty(await host.Get<IRecipeWorkbenchService>().ListRecipesAsync());
+    }
+
+    [Fact]
+    public async Task A_detail_edit_of_a_stale_row_keeps_the_current_version()
+    {
+        using var host = new TestHost();
+        var workbench = host.Get<IRecipeWorkbenchService>();
+        var row = await host.CreateRecipeAsync("A", OneStep);
+        await host.SaveVersionAsync(row.RecipeId, TwoSteps);
+        row.Description = "details";
+
+        await workbench.UpdateRecipeAsync(row);
+
+        var stored = await workbench.GetRecipeAsync(row.RecipeId);
+        Assert.Equal((2, "details"), (stored!.CurrentVersionNo, stored.Description));
+    }
+
+    [Fact]
     public async Task Manager_compares_the_current_versions_of_two_recipes()
     {
         using var host = new TestHost();

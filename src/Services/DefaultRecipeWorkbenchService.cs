@@ -108,6 +108,8 @@ public sealed class DefaultRecipeWorkbenchService : IRecipeWorkbenchService, IRe
             var index = doc.Recipes.FindIndex(r => r.RecipeId == stored.RecipeId);
             if (index < 0)
                 throw new KeyNotFoundException($"Recipe {stored.RecipeId} was not found.");
+            stored.CurrentVersionNo = doc.Recipes[index].CurrentVersionNo;
+            stored.CreatedAt = doc.Recipes[index].CreatedAt;
             doc.Recipes[index] = stored;
             return true;
         });
@@ -219,7 +221,16 @@ public sealed class DefaultRecipeWorkbenchService : IRecipeWorkbenchService, IRe
     public Task<RecipeEntity?> ImportRecipeAsync(string json, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (JToken.Parse(json) is not JObject root || root["recipe"] is not JObject recipeToken)
+        JToken parsed;
+        try
+        {
+            parsed = JToken.Parse(json);
+        }
+        catch (JsonReaderException)
+        {
+            return Task.FromResult<RecipeEntity?>(null);
+        }
+        if (parsed is not JObject root || root["recipe"] is not JObject recipeToken)
             return Task.FromResult<RecipeEntity?>(null);
 
         var recipe = recipeToken.ToObject<RecipeEntity>() ?? new RecipeEntity();
