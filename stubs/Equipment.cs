@@ -40,7 +40,7 @@ namespace SDM.Equipment.Recipes
         IRecipeNode CreateRecipe();
     }
 
-    /// <summary>A node's JSON form: items by key, parts as nested objects.</summary>
+    /// <summary>A node's JSON form: items by key (enums by name), parts as nested objects.</summary>
     public static class RecipeJson
     {
         public static string Serialize(IRecipeNode node) => ToJObject(node).ToString(Newtonsoft.Json.Formatting.None);
@@ -51,7 +51,12 @@ namespace SDM.Equipment.Recipes
         {
             var result = new JObject();
             for (var i = 0; i < node.RecipeItems.Count; i++)
-                result[node.RecipeItems[i].Key] = node.GetRecipeItem(i) is { } value ? JToken.FromObject(value) : JValue.CreateNull();
+                result[node.RecipeItems[i].Key] = node.GetRecipeItem(i) switch
+                {
+                    null => JValue.CreateNull(),
+                    Enum value => new JValue(value.ToString()),
+                    var value => JToken.FromObject(value),
+                };
             for (var i = 0; i < node.RecipeParts.Count; i++)
                 result[node.RecipeParts[i].Key] = ToJObject(node.GetRecipePart(i));
             return result;

@@ -149,9 +149,11 @@ namespace SDM.Variable.Abstractions
 
         public void Register(VariableDef definition)
         {
-            // Registering a path again replaces its definition and keeps its id and value.
+            // Registering a path again replaces its definition and keeps its value. The id is derived
+            // from the path, so a variable keeps its id across starts, as a host's does.
             var existing = _items.TryGetValue(definition.Path, out var item);
-            _items[definition.Path] = (existing ? item.Id : Guid.NewGuid(), definition, existing ? item.Value : null);
+            var id = new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(definition.Path.ToUpperInvariant())));
+            _items[definition.Path] = (id, definition, existing ? item.Value : null);
         }
 
         public VariableSnapshot? Get(string path)

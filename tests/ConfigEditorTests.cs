@@ -96,6 +96,25 @@ public sealed class ConfigEditorTests
     }
 
     [Fact]
+    public async Task Safe_shutdown_variable_target_is_found_again_after_a_restart()
+    {
+        using var host = new TestHost();
+        await host.Get<IRecipeVariableBinding>().RegisterAllRecipeVariablesAsync();
+        host.Get<VariableSelectionStub>().Answer = _ => new ResourceSelectionResult(new ResourceSelectionItem { Path = "Recipe/GasOn" });
+        var editor = host.Get<SafeShutdownCfgViewModel>();
+        editor.AddVariableCommand.Execute(null);
+        editor.SelectTargetCommand.Execute(editor.Items[0]);
+        await Save(editor.SaveCommand);
+
+        using var restarted = host.Restart();
+        await restarted.Get<IRecipeVariableBinding>().RegisterAllRecipeVariablesAsync();
+        var reopened = restarted.Get<SafeShutdownCfgViewModel>();
+
+        Assert.Equal("Recipe/GasOn", reopened.Items[0].TargetDisplay);
+        await Save(reopened.SaveCommand);
+    }
+
+    [Fact]
     public async Task Safe_shutdown_save_refuses_enabled_items_without_a_valid_target()
     {
         using var host = new TestHost();

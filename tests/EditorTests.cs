@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using Plugin.Platform.Recipe.Example;
 using Plugin.Platform.Recipe.Services;
 using Plugin.Platform.Recipe.ViewModels;
+using SDM.Equipment.Recipes;
 using SDM.Motion.Abstractions;
 using SDM.Motion.Models;
 using SDM.Process.Models;
@@ -14,12 +15,12 @@ namespace Plugin.Platform.Recipe.Tests;
 /// <summary>Jobs 21 and 22: the process step grid and the machine recipe editor; curve colours.</summary>
 public sealed class EditorTests
 {
-    private static async Task<ProcessStepGridViewModel> GridAsync(TestHost host, string dataJson, Action<Dictionary<RecipeFieldKey, RspCfgDef>>? adjust = null)
+    private static async Task<ProcessStepGridViewModel> GridAsync(TestHost host, string dataJson, Action<Dictionary<RecipeFieldKey, RspCfgDef>>? adjust = null, IMachineRecipeProvider? machine = null)
     {
         var dictionary = host.Get<IRecipeFieldDictionary>();
         var definitions = await dictionary.GetFieldDictionaryAsync();
         adjust?.Invoke(definitions);
-        var grid = new ProcessStepGridViewModel(dictionary);
+        var grid = new ProcessStepGridViewModel(dictionary, machine);
         grid.LoadFromDataJson(dataJson, definitions, await dictionary.GetGroupDefinitionsAsync());
         return grid;
     }
@@ -30,6 +31,8 @@ public sealed class EditorTests
         grid.ApplyToJObject(root);
         return root.ToString(Newtonsoft.Json.Formatting.None);
     }
+
+    private const string MachineStep = """{"ProcessSteps":[{}]}""";
 
     private static string[] Column(ProcessStepGridViewModel grid, RecipeFieldKey key) => grid.Rows.Single(r => r.Key == key).Steps.Select(c => c.Value).ToArray();
 
@@ -81,6 +84,32 @@ public sealed class EditorTests
     }
 
     [Fact]
+    public async Task Process_grid_on_the_machine_layout_keeps_text_with_escapes_over_repeated_saves()
+    {
+        using var host = new TestHost();
+        var machine = host.Get<IMachineRecipeProvider>();
+
+        var first = Save(await GridAsync(host, """{"ProcessSteps":[{"Label":"a\\b \"q\""},{"Label":"x","Speed":5.5}]}""", machine: machine));
+        var second = Save(await GridAsync(host, first, machine: machine));
+
+        Assert.Equal("a\\b \"q\"", (string)JObject.Parse(first)["ProcessSteps"]![0]!["Label"]!);
+        Assert.Equal(first, second);
+    }
+
+    [Fact]
+    public async Task Process_grid_raises_steps_changed_when_a_cell_value_is_edited()
+    {
+        using var host = new TestHost();
+        var grid = await GridAsync(host, OneStep);
+        var raised = 0;
+        grid.StepsChanged += (_, _) => raised++;
+
+        grid.Rows.Single(r => r.Key == SampleRecipeProfile.Temperature).Steps[0].Value = "95";
+
+        Assert.Equal(1, raised);
+    }
+
+    [Fact]
     public async Task Machine_recipe_editor_edits_steps_saves_picks_compares_and_binds_a_setup()
     {
         using var host = new TestHost();
@@ -96,6 +125,7 @@ public sealed class EditorTests
         editor.AddStepCommand.Execute(null);
         editor.Steps[1].Sections[0].Fields.Single(f => f.Key == "Speed").Value = "55";
         editor.Steps[1].Sections[1].Fields.Single(f => f.Key == "On").Value = "true";
+        editor.Steps[1].Sections[0].Fields.Single(f => f.Key == "Mode").Value = "Slow";
         editor.MoveStepUpCommand.Execute(editor.Steps[1]);
         editor.SelectedSetupBinding = editor.SetupBindings.Single(b => b.SetupId == setupId);
         await ((AsyncPermissionCommand)editor.SaveDraftCommand).ExecuteAsync(null);
@@ -107,6 +137,7 @@ public sealed class EditorTests
         var first = JObject.Parse(versions[0].DataJson);
         Assert.Equal(55.0, (double)first["ProcessSteps"]![0]!["Speed"]!);
         Assert.True((bool)first["ProcessSteps"]![0]!["Dispenser"]!["On"]!);
+        Assert.Equal("Slow", (string)first["ProcessSteps"]![0]!["Mode"]!);
         Assert.Equal(new SetupRef(setupId, 2), versions[0].Setup);
         Assert.Single(JObject.Parse(versions[1].DataJson)["ProcessSteps"]!);
 
@@ -115,6 +146,34 @@ public sealed class EditorTests
         editor.SelectedCompareVersion = editor.CompareVersions.Single(v => v.VersionNo == 2);
         await editor.CompareVersionsCommand.ExecuteAsync(null);
         Assert.Contains(editor.CompareFieldDiffs, d => d.Path == "ProcessSteps[1].Speed" && d.OldValue is null && d.NewValue == "10.0");
+    }
+
+    [Fact]
+    public async Task Machine_recipe_editor_saves_the_setup_binding_it_shows_and_forgets_a_pick_in_the_next_recipe()
+    {
+        using var host = new TestHost();
+        var setups = host.Get<InMemorySetupService>();
+        var setupId = setups.AddSetup("Demo setup");
+        setups.PublishVersion(setupId);
+        setups.PublishVersion(setupId);
+        var bound = await host.CreateRecipeAsync("Bound");
+        await host.SaveVersionAsync(bound.RecipeId, MachineStep, new SetupRef(setupId, 1));
+        var other = await host.CreateRecipeAsync("Other", MachineStep);
+        var editor = host.Get<MachineRecipeViewModel>();
+        var workbench = host.Get<IRecipeWorkbenchService>();
+        async Task<SetupRef?> SaveAsync(Guid recipeId)
+        {
+            await ((AsyncPermissionCommand)editor.SaveDraftCommand).ExecuteAsync(null);
+            return (await workbench.GetRecipeVersionsAsync(recipeId))[^1].Setup;
+        }
+
+        await editor.LoadRecipeAsync(bound.RecipeId);
+        Assert.Equal(new SetupRef(setupId, 1), await SaveAsync(bound.RecipeId));
+        editor.SelectedSetupBinding = editor.SetupBindings.Single(b => b.DisplayName == "不绑定设备预设");
+        Assert.Null(await SaveAsync(bound.RecipeId));
+        editor.SelectedSetupBinding = editor.SetupBindings.Single(b => b.SetupId == setupId);
+        await editor.LoadRecipeAsync(other.RecipeId);
+        Assert.Null(await SaveAsync(other.RecipeId));
     }
 
     [Theory]

@@ -256,6 +256,9 @@ namespace Plugin.Platform.Recipe.ViewModels;
         {
             if (recipeId == Guid.Empty)
                 return;
+            // A setup pick belongs to the recipe it was made in; a newly loaded recipe starts with none.
+            _editingSetupId = null;
+            _editingSetupVersionNo = null;
             CurrentRecipe = await _workbench.GetRecipeAsync(recipeId);
             if (CurrentRecipe is null)
                 return;
@@ -635,9 +638,9 @@ namespace Plugin.Platform.Recipe.ViewModels;
         private async Task LoadSetupBindingsAsync()
         {
             SetupBindings.Clear();
-            // The null-id entry always comes first and stands for "no binding"; sync falls back to
-            // it when the stored setup is not found.
-            SetupBindings.Add(new SetupBindingOption(null, "不绑定设备预设"));
+            // The Guid.Empty entry always comes first and stands for "no binding"; sync falls back
+            // to it when the stored setup is not found, and picking it saves the version unbound.
+            SetupBindings.Add(new SetupBindingOption(Guid.Empty, "不绑定设备预设"));
             // Set before the service call so that later CurrentVersion changes resync even if
             // loading the list fails.
             _setupOptionsLoaded = true;
@@ -702,7 +705,7 @@ namespace Plugin.Platform.Recipe.ViewModels;
             try
             {
                 SetupVersionBindings.Clear();
-                if (setupId is null)
+                if (setupId is null || setupId == Guid.Empty)
                 {
                     SelectedSetupVersionBinding = null;
                     return;
@@ -743,13 +746,14 @@ namespace Plugin.Platform.Recipe.ViewModels;
         // 返回冻结的精确引用——"跟随最新"在此处解析一次后冻结。
         private async Task<SDM.Motion.Models.SetupRef?> ResolveEditingSetupRefAsync()
         {
-            var setupId = _editingSetupId;
+            // Without a pick the loaded version's binding is kept, as the dropdown shows it.
+            var setupId = _editingSetupId ?? CurrentVersion?.Setup?.SetupId;
             if (setupId is null || setupId == Guid.Empty)
             {
                 return null;
             }
 
-            if (_editingSetupVersionNo is int versionNo)
+            if ((_editingSetupVersionNo ?? (_editingSetupId is null ? CurrentVersion?.Setup?.VersionNo : null)) is int versionNo)
             {
                 return new SDM.Motion.Models.SetupRef(setupId.Value, versionNo);
             }

@@ -180,9 +180,10 @@ namespace Plugin.Platform.Recipe.ViewModels
                     JToken? token = stepIndex < stepsArray.Count
                         ? stepsArray[stepIndex].SelectToken(binding.StoragePath)
                         : null;
-                    // Trim('"') turns a JSON string such as "\"abc\"" into abc; a missing path
+                    // A string token loads as its text, as in LoadFromDataJson; a missing path
                     // uses the formatted machine default instead.
-                    row.Steps.Add(CreateCell(row, stepIndex, token?.ToString(Formatting.None).Trim('"') ?? row.DefaultValue));
+                    row.Steps.Add(CreateCell(row, stepIndex, token is null ? row.DefaultValue
+                        : token.Type == JTokenType.String ? (string?)token ?? string.Empty : token.ToString(Formatting.None)));
                 }
 
                 Rows.Add(row);
@@ -577,9 +578,9 @@ namespace Plugin.Platform.Recipe.ViewModels
             RaiseStepsChanged();
         }
 
-        private static ProcessStepCell CreateCell(ResourceRow row, int stepIndex, string value)
+        private ProcessStepCell CreateCell(ResourceRow row, int stepIndex, string value)
         {
-            return new ProcessStepCell
+            var cell = new ProcessStepCell
             {
                 StepIndex = stepIndex,
                 Value = value,
@@ -587,6 +588,13 @@ namespace Plugin.Platform.Recipe.ViewModels
                 FieldType = row.FieldType,
                 EnumValues = row.EnumValues
             };
+            // An edited value raises StepsChanged too, so the expected curve follows the table.
+            cell.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(ProcessStepCell.Value))
+                    StepsChanged?.Invoke(this, EventArgs.Empty);
+            };
+            return cell;
         }
 
         private int NormalizeStepIndex(int index)

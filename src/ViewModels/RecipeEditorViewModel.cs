@@ -132,6 +132,9 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
             return;
         }
 
+        // A setup pick belongs to the recipe it was made in; a newly loaded recipe starts with none.
+        _editingSetupId = null;
+        _editingSetupVersionNo = null;
         CurrentRecipe = await _recipeWorkbenchService.GetRecipeAsync(recipeId);
         if (CurrentRecipe is null)
         {
@@ -742,9 +745,9 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
     private async Task LoadSetupBindingsAsync()
     {
         SetupBindings.Clear();
-        // The null-setup "no binding" option is always first, so FirstOrDefault falls back to
-        // unbound.
-        SetupBindings.Add(new SetupBindingOption(null, "不绑定设备预设"));
+        // The Guid.Empty "no binding" option is always first, so FirstOrDefault falls back to
+        // unbound, and picking it saves the version unbound.
+        SetupBindings.Add(new SetupBindingOption(Guid.Empty, "不绑定设备预设"));
         // Set before any await, so version changes from now on resync the setup dropdown.
         _setupOptionsLoaded = true;
 
@@ -833,7 +836,7 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
         try
         {
             SetupVersionBindings.Clear();
-            if (setupId is null)
+            if (setupId is null || setupId == Guid.Empty)
             {
                 SelectedSetupVersionBinding = null;
                 return;
@@ -878,14 +881,15 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
     /// <summary>保存时解析绑定的 Setup 引用：指定的冻结版本，或保存瞬间该预设的最新版本。</summary>
     private async Task<SetupRef?> ResolveEditingSetupRefAsync()
     {
-        var setupId = _editingSetupId;
+        // Without a pick the loaded version's binding is kept, as the dropdown shows it.
+        var setupId = _editingSetupId ?? CurrentVersion?.Setup?.SetupId;
         if (setupId is null || setupId == Guid.Empty)
         {
             return null;
         }
 
         // A pinned version is used without checking that it still exists.
-        if (_editingSetupVersionNo is { } pinned)
+        if ((_editingSetupVersionNo ?? (_editingSetupId is null ? CurrentVersion?.Setup?.VersionNo : null)) is { } pinned)
         {
             return new SetupRef(setupId.Value, pinned);
         }
