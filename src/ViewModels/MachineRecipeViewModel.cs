@@ -746,9 +746,10 @@ namespace Plugin.Platform.Recipe.ViewModels;
         // 返回冻结的精确引用——"跟随最新"在此处解析一次后冻结。
         private async Task<SDM.Motion.Models.SetupRef?> ResolveEditingSetupRefAsync()
         {
-            // Without a pick the loaded version's binding is kept, as the dropdown shows it.
+            // Without a pick the loaded version's binding is kept, as the dropdown shows it; without a
+            // setup service a save stays unbound, as before.
             var setupId = _editingSetupId ?? CurrentVersion?.Setup?.SetupId;
-            if (setupId is null || setupId == Guid.Empty)
+            if (setupId is null || setupId == Guid.Empty || _setupService is null)
             {
                 return null;
             }
@@ -756,10 +757,6 @@ namespace Plugin.Platform.Recipe.ViewModels;
             if ((_editingSetupVersionNo ?? (_editingSetupId is null ? CurrentVersion?.Setup?.VersionNo : null)) is int versionNo)
             {
                 return new SDM.Motion.Models.SetupRef(setupId.Value, versionNo);
-            }
-            if (_setupService is null)
-            {
-                return null;
             }
             var versions = await _setupService.GetSetupVersionsAsync(setupId.Value);
             var latest = versions.LastOrDefault();

@@ -881,9 +881,10 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
     /// <summary>保存时解析绑定的 Setup 引用：指定的冻结版本，或保存瞬间该预设的最新版本。</summary>
     private async Task<SetupRef?> ResolveEditingSetupRefAsync()
     {
-        // Without a pick the loaded version's binding is kept, as the dropdown shows it.
+        // Without a pick the loaded version's binding is kept, as the dropdown shows it; without a
+        // setup service a save stays unbound, as before.
         var setupId = _editingSetupId ?? CurrentVersion?.Setup?.SetupId;
-        if (setupId is null || setupId == Guid.Empty)
+        if (setupId is null || setupId == Guid.Empty || _setupService is null)
         {
             return null;
         }
@@ -892,11 +893,6 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
         if ((_editingSetupVersionNo ?? (_editingSetupId is null ? CurrentVersion?.Setup?.VersionNo : null)) is { } pinned)
         {
             return new SetupRef(setupId.Value, pinned);
-        }
-
-        if (_setupService is null)
-        {
-            return null;
         }
 
         var versions = await _setupService.GetSetupVersionsAsync(setupId.Value);
