@@ -221,16 +221,7 @@ public sealed class DefaultRecipeWorkbenchService : IRecipeWorkbenchService, IRe
     public Task<RecipeEntity?> ImportRecipeAsync(string json, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        JToken parsed;
-        try
-        {
-            parsed = JToken.Parse(json);
-        }
-        catch (JsonReaderException)
-        {
-            return Task.FromResult<RecipeEntity?>(null);
-        }
-        if (parsed is not JObject root || root["recipe"] is not JObject recipeToken)
+        if (ParseOrNull(json) is not JObject root || root["recipe"] is not JObject recipeToken)
             return Task.FromResult<RecipeEntity?>(null);
 
         var recipe = recipeToken.ToObject<RecipeEntity>() ?? new RecipeEntity();
@@ -381,22 +372,25 @@ public sealed class DefaultRecipeWorkbenchService : IRecipeWorkbenchService, IRe
     private static Dictionary<string, string> Flatten(string? dataJson)
     {
         var values = new Dictionary<string, string>(StringComparer.Ordinal);
-        JToken root;
-        try
-        {
-            root = JToken.Parse(string.IsNullOrWhiteSpace(dataJson) ? "{}" : dataJson);
-        }
-        catch (JsonReaderException)
-        {
-            return values;
-        }
-
-        if (root is JObject obj)
+        if (ParseOrNull(string.IsNullOrWhiteSpace(dataJson) ? "{}" : dataJson) is JObject obj)
         {
             foreach (var leaf in obj.Descendants().OfType<JValue>())
                 values[leaf.Path] = leaf.ToString(Formatting.None);
         }
         return values;
+    }
+
+    /// <summary>The parsed JSON, or null for text that is not JSON.</summary>
+    private static JToken? ParseOrNull(string json)
+    {
+        try
+        {
+            return JToken.Parse(json);
+        }
+        catch (JsonReaderException)
+        {
+            return null;
+        }
     }
 
     private WorkbenchDocument Read()

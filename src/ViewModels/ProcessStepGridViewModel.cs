@@ -113,7 +113,7 @@ namespace Plugin.Platform.Recipe.ViewModels
                         {
                             // A string token loads as its text, e.g. a stored "abc" shows as abc,
                             // while the number 1.5 shows as "1.5".
-                            cellValue = token?.Type == JTokenType.String ? (string?)token ?? string.Empty : token?.ToString(Formatting.None) ?? string.Empty;
+                            cellValue = token is null ? string.Empty : TokenText(token);
                         }
                     }
 
@@ -182,8 +182,7 @@ namespace Plugin.Platform.Recipe.ViewModels
                         : null;
                     // A string token loads as its text, as in LoadFromDataJson; a missing path
                     // uses the formatted machine default instead.
-                    row.Steps.Add(CreateCell(row, stepIndex, token is null ? row.DefaultValue
-                        : token.Type == JTokenType.String ? (string?)token ?? string.Empty : token.ToString(Formatting.None)));
+                    row.Steps.Add(CreateCell(row, stepIndex, token is null ? row.DefaultValue : TokenText(token)));
                 }
 
                 Rows.Add(row);
@@ -663,6 +662,10 @@ namespace Plugin.Platform.Recipe.ViewModels
             DeleteStep(target);
             SelectedStepIndex = Math.Clamp(target, 0, Math.Max(0, StepCount - 1));
         }
+
+        /// <summary>A stored value as edited text: a string token as its text, any other token as its JSON.</summary>
+        internal static string TokenText(JToken token)
+            => token.Type == JTokenType.String ? (string?)token ?? string.Empty : token.ToString(Formatting.None);
 
         private static List<JObject> ReadProcessStepsArray(string? dataJson)
         {

@@ -563,7 +563,7 @@ public sealed partial class RecipeEditorViewModel : SecuredObservableObject
 
                         // Values keep their JSON text, e.g. a numeric 12.5 becomes "12.5", and a
                         // string loads as its text; BuildDataJson turns them back by field type.
-                        _values[fieldKey] = prop.Value.Type == JTokenType.String ? (string?)prop.Value ?? string.Empty : prop.Value.ToString(Formatting.None);
+                        _values[fieldKey] = ProcessStepGridViewModel.TokenText(prop.Value);
                     }
                 }
             }
