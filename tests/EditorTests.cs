@@ -94,6 +94,19 @@ public sealed class EditorTests
 
         Assert.Equal("a\\b \"q\"", (string)JObject.Parse(first)["ProcessSteps"]![0]!["Label"]!);
         Assert.Equal(first, second);
+        Assert.Equal(Enum.GetNames<DemoMode>(), (await GridAsync(host, MachineStep, machine: new NullableModeMachine())).Rows.Single().EnumValues);
+    }
+
+    /// <summary>A machine layout with one nullable enum item.</summary>
+    private sealed class NullableModeMachine : IMachineRecipeProvider, IRecipeNode
+    {
+        public string MachineId => "NullableMode";
+        public IRecipeNode CreateRecipe() => this;
+        public IReadOnlyList<RecipeItemInfo> RecipeItems { get; } = new[] { new RecipeItemInfo { Key = "Mode", ValueType = typeof(DemoMode?) } };
+        public IReadOnlyList<RecipePartInfo> RecipeParts { get; } = Array.Empty<RecipePartInfo>();
+        public object? GetRecipeItem(int index) => null;
+        public void SetRecipeItem(int index, object? value) { }
+        public IRecipeNode GetRecipePart(int index) => throw new IndexOutOfRangeException();
     }
 
     [Fact]

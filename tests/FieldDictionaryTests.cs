@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using Plugin.Platform.Recipe.Example;
 using Plugin.Platform.Recipe.Services;
@@ -96,6 +97,16 @@ public sealed class FieldDictionaryTests
         Assert.Equal(new[] { ("压力", (string?)null, -1.0), ("温度", "Step2", 401.0) },
             violations.Select(v => (v.FieldName, (string?)v.StepLabel, v.ActualValue)));
         Assert.Empty(await validator.ValidateAsync(TwoSteps));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            Assert.Empty(await validator.ValidateAsync("""{"Pressure":"2.5"}"""));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Theory]

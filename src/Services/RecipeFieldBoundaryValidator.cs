@@ -5,6 +5,7 @@ using SDM.Recipe.Abstractions;
 using SDM.Plugin.SDK.Registration;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -221,9 +222,9 @@ public sealed class RecipeFieldBoundaryValidator
                 value = token.Value<double>();
                 return true;
             case JTokenType.String:
-                // Parsing uses the current culture, so decimal-separator handling follows the
-                // machine settings.
-                return double.TryParse(token.Value<string>(), out value);
+                // Parsing uses the invariant culture, as the editors write numbers, so a dot is the
+                // decimal separator on any machine.
+                return double.TryParse(token.Value<string>(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
             case JTokenType.Boolean:
                 // Enable-like 0/1 fields are still FieldType.Number, so keep scalar parity.
                 value = token.Value<bool>() ? 1 : 0;

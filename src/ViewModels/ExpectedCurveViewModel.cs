@@ -134,7 +134,7 @@ public sealed class ExpectedCurveViewModel : ObservableObject
                 // A step whose value does not parse adds two NaN points, which makes a gap in the
                 // line. Its duration still moves x forward, so later steps stay aligned with the
                 // time axis.
-                if (!double.TryParse(rawValue, out var y))
+                if (!double.TryParse(rawValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var y))
                 {
                     series.Points.Add(new DataPoint(x, double.NaN));
                     x += duration;

@@ -33,7 +33,12 @@ public sealed class MachineRecipeStepViewModel : ObservableObject
         internal set
         {
             if (SetProperty(ref _number, value))
+            {
                 OnPropertyChanged(nameof(DisplayName));
+                // The root section (empty path) is headed with the step label, so it follows the number.
+                if (Sections.Count > 0 && Sections[0].Path.Length == 0)
+                    Sections[0] = Sections[0] with { Name = DisplayName };
+            }
         }
     }
 

@@ -167,8 +167,8 @@ namespace Plugin.Platform.Recipe.ViewModels
                     MaxValue = binding.Item.Max,
                     Precision = definition?.Precision,
                     DefaultValue = FormatMachineValue(binding.DefaultValue),
-                    EnumValues = binding.Item.ValueType.IsEnum
-                        ? Enum.GetNames(binding.Item.ValueType).ToList()
+                    EnumValues = ToFieldType(binding.Item.ValueType) == FieldType.Enum
+                        ? Enum.GetNames(Nullable.GetUnderlyingType(binding.Item.ValueType) ?? binding.Item.ValueType).ToList()
                         : new List<string>()
                 };
 

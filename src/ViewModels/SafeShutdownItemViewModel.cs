@@ -86,9 +86,10 @@ public sealed class SafeShutdownItemViewModel: ObservableObject
     public void SetHardwareTarget(string? target, string displayName)
     {
         _hardwareTarget = target;
-        // Choosing a hardware target resets the variable ID, so only one kind of target is filled
-        // at a time.
+        // Choosing a hardware target resets the variable ID and name, so only one kind of target is
+        // filled at a time.
         _variableId = Guid.Empty;
+        _variableName = string.Empty;
         // A null or blank path reverts the label to the "select target" prompt, and displayName is
         // then ignored.
         TargetDisplay = string.IsNullOrWhiteSpace(target) ? Loc.T("Recipe.SafeShutdown.SelectTarget", "选择目标") : displayName;
@@ -118,6 +119,7 @@ public sealed class SafeShutdownItemViewModel: ObservableObject
         // The path becomes null here, while SetVariableTarget sets it to an empty string.
         _hardwareTarget = null;
         _variableId = Guid.Empty;
+        _variableName = string.Empty;
         TargetDisplay = Loc.T("Recipe.SafeShutdown.SelectTarget", "选择目标");
     }
     /// <summary>
