@@ -150,6 +150,8 @@ namespace Plugin.Platform.Recipe.ViewModels
             {
                 RspCfgDef? definition = null;
                 fieldDictionary?.TryGetValue(binding.Key, out definition);
+                // A nullable enum item offers the choices of its enum, as ToFieldType types it.
+                Type itemType = Nullable.GetUnderlyingType(binding.Item.ValueType) ?? binding.Item.ValueType;
 
                 var row = new ResourceRow
                 {
@@ -167,8 +169,8 @@ namespace Plugin.Platform.Recipe.ViewModels
                     MaxValue = binding.Item.Max,
                     Precision = definition?.Precision,
                     DefaultValue = FormatMachineValue(binding.DefaultValue),
-                    EnumValues = ToFieldType(binding.Item.ValueType) == FieldType.Enum
-                        ? Enum.GetNames(Nullable.GetUnderlyingType(binding.Item.ValueType) ?? binding.Item.ValueType).ToList()
+                    EnumValues = itemType.IsEnum
+                        ? Enum.GetNames(itemType).ToList()
                         : new List<string>()
                 };
 
